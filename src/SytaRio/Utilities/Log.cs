@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+
+namespace SytaRio.Utilities {
+  using static SytaRioCSharpExtensions;
+
+
+  enum eLogEntryType {
+    INFO,
+    WARNING,
+    ERROR
+  }
+
+
+  /// <summary>
+  /// Writes the message to the log as an ERROR entry as soon as it is constructed, even if it is
+  /// never thrown.
+  /// </summary>
+  class LogException : Exception {
+    public LogException() : base() {
+      Log.Entry(eLogEntryType.ERROR, "", true);
+    }
+
+    public LogException(string message) : base(message) {
+      Log.Entry(eLogEntryType.ERROR, message, true);      
+    }
+
+    public LogException(string message,
+                        Exception inner) : base(message, inner) {
+      Log.Entry(eLogEntryType.ERROR, message, true);      
+    }
+  }
+
+
+  static class Log {
+
+    internal static string FileSpec {
+      get;
+      set;
+    } = "";
+
+
+    /// <summary>
+    /// Removes entries older than the given number of days from the log file.
+    /// Blank lines are kept; lines without a readable time stamp are dropped.
+    /// </summary>
+    /// <param name="days">Maximum age of the entries to keep.</param>
+    internal static void Trim(double days) {
+      // With FileSpec empty or the file missing, nothing is trimmed.
+      if (!File.Exists(Log.FileSpec)) {
+        return;
+      }
+     
+      List<String> lines = new List<string>();
+
+      foreach (String fyi in File.ReadAllLines(Log.FileSpec)) {
+        if (fyi.Trim().IsNullOrEmpty()) {
+          lines.Add(fyi);
+          continue;
+        }
+
+        try {
+          // The time stamp is the text before the first space; entries from Entry begin with a
+          // date then a space. A line with no space or an unparsable date throws and is dropped.
+          DateTime timeStamp = 
+            DateTime.Parse(fyi.Substring(0, fyi.IndexOf(' ')));
+
+          if ((DateTime.Now - timeStamp) < TimeSpan.FromDays(days)) {
+            lines.Add(fyi);
+          }
+        }
+        catch (Exception) { }
+      }
+
+      File.WriteAllLines(Log.FileSpec, lines);
+    }
+
+
+    internal static void Entry(eLogEntryType type,
+                               string        message,
+                               bool          fromException = false) {
+      // Pads the time to 24 characters and the type to 9, so the messages line up in columns.
+      String statement = $"{DateTime.Now,-24:G}{type.ToString(),-9}{message}\n";
+
+      // Logging is off while FileSpec is empty.
+      if(FileSpec != "") {
+        File.AppendAllText(FileSpec, statement);
+      }
+    }
+  }
+}
