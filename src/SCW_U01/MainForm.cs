@@ -18,8 +18,8 @@ namespace SCW_U01
     {
     public partial class MainForm : Form
         {
-        private const string PING_URL = "8.8.8.8";
-        private const string IMMUTABLE_FIRMWARE_URL = "https://update.vendor.example/LatestFirmware/WF_R1/Firmware.html";
+        private readonly string PING_URL = Environment.GetEnvironmentVariable("PING_URL") ?? "8.8.8.8";
+        private readonly string IMMUTABLE_FIRMWARE_URL = Environment.GetEnvironmentVariable("IMMUTABLE_FIRMWARE_URL") ?? "https://update.vendor.example/LatestFirmware/WF_R1/Firmware.html";
         private const Int32 REBOOT_TIME_MAX_SECS = 25;
         private const Int32 REBOOT_POST_DELAY_SECS = 30;
 

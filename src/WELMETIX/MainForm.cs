@@ -46,8 +46,8 @@ namespace WELMETIX
 
 
 		const string APP_PACKAGE = "com.zalranoav.wavecast_receiver.prod.wf_r2";
-		const string PING_URL = "8.8.8.8";
-		const string IMMUTABLE_URL = "https://update.vendor.example/LatestFirmware/WF_R2/";
+		readonly string PING_URL = Environment.GetEnvironmentVariable ("PING_URL") ?? "8.8.8.8";
+		readonly string IMMUTABLE_URL = Environment.GetEnvironmentVariable ("IMMUTABLE_URL") ?? "https://update.vendor.example/LatestFirmware/WF_R2/";
 		const int REBOOT_TIME_MAX_SECS = 90;
 		const int REBOOT_POST_DELAY_SECS = 60;
 
