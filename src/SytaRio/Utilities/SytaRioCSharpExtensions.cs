@@ -212,12 +212,11 @@ namespace SytaRio.Utilities
         /// </summary>
         public static double PositiveAngle(this double plusMinusAngle)
         {
-            // The input is in radians, not degrees, because 2*PI is added: -PI/2 becomes 3*PI/2.
-            // Inputs below -2*PI stay negative.
+            // -90 becomes 270. Inputs below -360 stay negative.
             if (plusMinusAngle >= 0.0)
                 return plusMinusAngle;
 
-            return plusMinusAngle + (Math.PI * 2.0);
+            return plusMinusAngle + 360.0;
         }
 
         /// <summary>
@@ -402,11 +401,9 @@ namespace SytaRio.Utilities
             var sb = "";
             for (var i = 0; i < src.Length; i++)
                 sb += string.Format(hex ? "{0:X2}{1}" : "{0}{1}", src[i], sep);
-            // Trim removes the separator from both ends, so only the trailing one is meant. In
-            // decimal mode with sep '1', the string "1,21" shows the clash: a trailing value digit
-            // equal to sep is trimmed too, as in {21} with sep '1' giving "2". An empty array
+            // Only the one trailing separator goes, so {21} with sep '1' gives "21". An empty array
             // gives "".
-            return sb.Trim(sep);
+            return sb.Length > 0 ? sb.Remove(sb.Length - 1) : sb;
         }
 
         /// <summary>
@@ -602,21 +599,23 @@ namespace SytaRio.Utilities
         }
         
         /// <summary>
-        /// Picks the error prefix when the object is missing.
+        /// Writes the time of day, the prefix and the object to the console. Picks the error prefix
+        /// when the object is missing.
         /// </summary>
         public static void TDump(this object obj, string prefix = "")
         {
-            if (obj != null) return;
-            if (prefix == "") prefix = "TDump() Error: ";
+            if (obj == null && prefix == "") prefix = "TDump() Error: ";
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {prefix}{obj}");
         }
 
         /// <summary>
-        /// Picks the error prefix when the object is missing.
+        /// Writes the prefix and the object to the console. Picks the error prefix when the object
+        /// is missing.
         /// </summary>
         public static void Dump(this object obj, string prefix = "")
         {
-            if (obj != null) return;
-            if(prefix=="") prefix="Dump() Error: ";
+            if(obj == null && prefix=="") prefix="Dump() Error: ";
+            Console.WriteLine($"{prefix}{obj}");
         }
         
         /// <summary>

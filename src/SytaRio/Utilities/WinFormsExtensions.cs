@@ -195,16 +195,15 @@ namespace SytaRio.Utilities {
 
 
     /// <summary>
-    /// Rectangle.Right and Bottom are one past the last pixel, so this draws one pixel wider and
-    /// taller than r.
+    /// Passes the last pixel inside r (X1, Y1), as the inclusive int forms take it.
     /// </summary>
     public static void DrawRoundedRectangle(this Graphics gdi, Pen pen, Rectangle r, int xRadius, int yRadius) {
-      gdi.DrawRoundedRectangle(pen, r.Left, r.Top, r.Right, r.Bottom, xRadius, yRadius);
+      gdi.DrawRoundedRectangle(pen, r.Left, r.Top, r.X1(), r.Y1(), xRadius, yRadius);
     }
 
 
     public static void FillRoundedRectangle(this Graphics gdi, Brush brush, Rectangle r, int xRadius, int yRadius) {
-      gdi.FillRoundedRectangle(brush, r.Left, r.Top, r.Right, r.Bottom, xRadius, yRadius);
+      gdi.FillRoundedRectangle(brush, r.Left, r.Top, r.X1(), r.Y1(), xRadius, yRadius);
     }
 
 
@@ -464,8 +463,8 @@ namespace SytaRio.Utilities {
 
     
     /// <summary>
-    /// Both signs of amount brighten, since 1-amount exceeds 1 for a negative amount; amount 0.5
-    /// takes lightness 0.4 to 0.6.
+    /// A positive amount brightens and a negative one darkens: amount 0.5 takes lightness 0.4 to
+    /// 0.6, and -0.5 takes it to 0.2.
     /// </summary>
     public static Color ChangeLightness(this Color c, double amount) {
       if(amount == 0) {
@@ -474,12 +473,7 @@ namespace SytaRio.Utilities {
 
       double lightness = c.GetBrightness();
 
-      if(amount > 0) {
-        lightness *= 1+amount;
-      }
-      else {
-        lightness *= 1-amount;
-      }
+      lightness *= 1+amount;
 
       return c.FromHdSL(c.GetHue(), c.GetSaturation(), lightness.Clamp(0, 1));    
     }
