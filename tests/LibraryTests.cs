@@ -273,6 +273,13 @@ namespace UpdateTools.Tests
             public int Length;
         }
 
+        [StructLayout(LayoutKind.Sequential)]
+        class Tagged
+        {
+            public string Name;
+            public int Id;
+        }
+
         [Fact]
         public void Bytes_ChecksumsWordsEndiansStructsAndStrings()
         {
@@ -295,6 +302,11 @@ namespace UpdateTools.Tests
             bytes.Deserialize(back, 1);
             Assert.Equal((0x0102, 7), (back.Id, back.Length));
             Assert.Throws<Exception>(() => new byte[5].Serialize(new Header()));
+            var tagged = new byte[Marshal.SizeOf(typeof(Tagged))];
+            tagged.Serialize(new Tagged { Name = "lid", Id = 3 });
+            var tag = new Tagged();
+            tagged.Deserialize(tag);
+            Assert.Equal(("lid", 3), (tag.Name, tag.Id));
             IntPtr buffer = Marshal.AllocHGlobal(6);
             try
             {
@@ -350,6 +362,19 @@ namespace UpdateTools.Tests
 
             Assert.Equal(86_400U, new DateTime(1970, 1, 2).ToUnixTime());
             Assert.Equal(new DateTime(1970, 1, 2), DateTime.MinValue.FromUnixTime(86_400));
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");   // nine hours ahead of UTC
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(86_400U, new DateTime(1970, 1, 2, 9, 0, 0, DateTimeKind.Local).ToUnixTime());
+                Assert.Equal(86_400U, DateTime.MinValue.FromUnixTime(86_400).ToUnixTime());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
 
             var twin = new Part { Name = "lid" };
             List<Part> kept = new List<Part> { part, twin, clone }.RemoveDuplicates(true, (a, b) => string.Compare(a.Name, b.Name));

@@ -62,10 +62,10 @@ namespace SytaRio.Utilities {
         }
 
         try {
-          // The time stamp is the text before the first space; entries from Entry begin with a
-          // date then a space. A line with no space or an unparsable date throws and is dropped.
+          // The time stamp is the date and time in the first 24 characters, as Entry pads it. A
+          // shorter line or an unparsable time stamp throws and is dropped.
           DateTime timeStamp = 
-            DateTime.Parse(fyi.Substring(0, fyi.IndexOf(' ')));
+            DateTime.Parse(fyi.Substring(0, 24));
 
           if ((DateTime.Now - timeStamp) < TimeSpan.FromDays(days)) {
             lines.Add(fyi);

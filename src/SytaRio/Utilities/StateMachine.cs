@@ -314,9 +314,9 @@ public abstract class StateMachine<T> : IDisposable {
       enteringState = !state.Equals(nextState);
 
       if (enteringState) {
-        // On the first entry, while state is still default, lastState becomes the new state
-        // itself.
-        lastState = (!state.Equals(default(T))) ? state : nextState;
+        // While state is default (the first entry, or after ReenterState) lastState keeps what
+        // Run or the last change set.
+        lastState = (!state.Equals(default(T))) ? state : lastState;
 
         if (!state.Equals(default(T)) || firstPass) {
           state = nextState;

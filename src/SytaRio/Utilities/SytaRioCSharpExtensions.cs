@@ -350,11 +350,17 @@ namespace SytaRio.Utilities
         {
             int size = Marshal.SizeOf(dest);
             var intPtr = Marshal.AllocHGlobal(size);
-            // Marshal.Copy throws when srcOffset plus the struct size runs past src. FreeHGlobal
-            // is skipped if a copy throws, so the block leaks then.
-            Marshal.Copy(src, srcOffset, intPtr, size);
-            Marshal.PtrToStructure(intPtr, dest);
-            Marshal.FreeHGlobal(intPtr);
+            // Marshal.Copy throws when srcOffset plus the struct size runs past src; the block is
+            // freed all the same.
+            try
+            {
+                Marshal.Copy(src, srcOffset, intPtr, size);
+                Marshal.PtrToStructure(intPtr, dest);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(intPtr);
+            }
         }
 
         /// <summary>
@@ -386,9 +392,8 @@ namespace SytaRio.Utilities
                 throw new Exception("dest buffer not large enough to hold the src object.");
             }
             var intPtr = Marshal.AllocHGlobal(destSize);
-            // fDeleteOld=true on freshly allocated memory makes the runtime free whatever pointers
-            // the garbage bytes appear to hold for reference fields.
-            Marshal.StructureToPtr(src, intPtr, true);
+            // fDeleteOld=false: the fresh block holds no earlier structure whose fields need freeing.
+            Marshal.StructureToPtr(src, intPtr, false);
             Marshal.Copy(intPtr, dest, offset, destSize);
             Marshal.FreeHGlobal(intPtr);
         }
@@ -581,11 +586,10 @@ namespace SytaRio.Utilities
         /// </summary>
         public static UInt32 ToUnixTime(this DateTime dt)
         {
-            // The epoch has DateTimeKind.Unspecified and dt's Kind is ignored, so a local time
-            // gives a result shifted by the UTC offset. Times before 1970 or after 2106 wrap when
-            // cast to UInt32.
-            DateTime sinceEpoc = new DateTime(1970, 1, 1, 0, 0, 0);
-            return (UInt32)Math.Floor((dt - sinceEpoc).TotalSeconds);
+            // A local or unspecified time is taken to UTC first. Times before 1970 or after 2106
+            // wrap when cast to UInt32.
+            DateTime sinceEpoc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            return (UInt32)Math.Floor((dt.ToUniversalTime() - sinceEpoc).TotalSeconds);
         }
 
         /// <summary>
@@ -593,8 +597,8 @@ namespace SytaRio.Utilities
         /// </summary>
         public static DateTime FromUnixTime(this DateTime dt, uint uTime)
         {
-            DateTime sinceEpoc = new DateTime(1970, 1, 1, 0, 0, 0);
-            // The dt receiver is not used; only uTime sets the result.
+            DateTime sinceEpoc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            // The dt receiver is not used; only uTime sets the result, a UTC time.
             return sinceEpoc.AddSeconds(uTime);
         }
         
