@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -54,6 +56,27 @@ namespace UpdateTools.Tests
                     "kill-server",
                     }, run.AdbCalls());
                 Assert.Equal(RECEIVER_SIZE, new FileInfo(Path.Combine(run.DeviceDir, "data/local/tmp/WaveCAST_Receiver.apk")).Length);
+            }
+        }
+
+        [Fact]
+        public void ReportsAFailedUpdate_WhenOnlyTheReceiverInstallFails()
+        {
+            using (var run = NewRun())
+            {
+                string log = Path.Combine(run.DeviceDir, "calls.log");
+                // Once the previous receiver is being uninstalled, the pushed receiver goes, so that its install fails.
+                Task.Run(() =>
+                {
+                    for (int i = 0; i < 6000 && !(File.Exists(log) && File.ReadAllText(log).Contains("pm uninstall")); i++)
+                        Thread.Sleep(10);
+                    File.Delete(Path.Combine(run.DeviceDir, "data/local/tmp/WaveCAST_Receiver.apk"));
+                });
+                run.Answer(DialogResult.OK).Answer(DialogResult.Yes).Answer(DialogResult.No);
+                run.Run();
+
+                Assert.Equal(new[] { "NOTE", "Update Device", "ERROR:  Update Failed" }, Captions(run));
+                Assert.Contains("Reboot prep failed. [T2]", run.Dialogs[2].text);
             }
         }
 

@@ -115,7 +115,7 @@ namespace WELMETIX
 				{
 				Log.Entry (eLogEntryType.ERROR, exc.Message, true);
 				MessageBox.Show (@"Problem extracting resources.", @"ERROR");
-				Close ();
+				Load += (sender, e) => Close ();
 				}
 			}
 		private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
@@ -434,7 +434,7 @@ namespace WELMETIX
 								bool installResults = AdbCall ($"shell pm install -i 'com.android.vending' -g /data/local/tmp/WaveCAST_Receiver.apk");
 								bool installResults2 = AdbCall($"shell pm install -i 'com.android.vending' -g /data/local/tmp/WaveCAST_admin.apk");
 								Thread.Sleep (2000);
-								if (!installResults & !installResults2)
+								if (!installResults | !installResults2)
 									throw new Exception (@"Reboot prep failed. [T2]");
 								updateResults = eUpdateResults.Pass;
 								}
@@ -515,7 +515,7 @@ namespace WELMETIX
 							if (MessageBox.Show ($"{exc.Message}\n\nTry again ?", "Device Reboot Error", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
 								{
 								Log.Entry (eLogEntryType.INFO, $"Trying again.");
-								firstTick = true;
+								NextProcessState (eProcessState.ReenterCurrentState, 10);
 								}
 							else
 								Close ();
@@ -662,7 +662,7 @@ namespace WELMETIX
 							if (MessageBox.Show ($"{exc.Message}\n\nTry again ?", "Device Reboot Error", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
 								{
 								Log.Entry (eLogEntryType.INFO, $"Trying again.");
-								firstTick = true;
+								NextProcessState (eProcessState.ReenterCurrentState, 10);
 								}
 							else
 								Close ();
@@ -697,9 +697,11 @@ namespace WELMETIX
 			{
 			try
 				{
-				Ping ping = new Ping ();
-				PingReply result = ping.Send (url, 1000, new byte[32], new PingOptions ());
-				return result.Status == IPStatus.Success;
+				using (Ping ping = new Ping ())
+					{
+					PingReply result = ping.Send (url, 1000, new byte[32], new PingOptions ());
+					return result.Status == IPStatus.Success;
+					}
 				}
 			catch (Exception)
 				{
@@ -752,7 +754,7 @@ namespace WELMETIX
 				{
 				if (e.Data == null)
 					{
-					if (++adbCallDone == 2)
+					if (Interlocked.Increment (ref adbCallDone) == 2)
 						adbCallDoneEvent.Set ();
 					}
 				else
@@ -765,7 +767,7 @@ namespace WELMETIX
 				{
 				if (e.Data == null)
 					{
-					if (++adbCallDone == 2)
+					if (Interlocked.Increment (ref adbCallDone) == 2)
 						adbCallDoneEvent.Set ();
 					}
 				else
@@ -784,6 +786,7 @@ namespace WELMETIX
 				}
 			catch (Exception)
 				{
+				process.Dispose ();
 				return false;
 				}
 			if (!adbCallDoneEvent.WaitOne (1000))
