@@ -138,7 +138,7 @@ namespace SCW_U01
                 {
                 Log.Entry(eLogEntryType.ERROR, e.Message, true);
                 MessageBox.Show("Problem extracting resources.", "ERROR");
-                Close();
+                Load += (sender, args) => Close();
                 }
             }
 
@@ -854,11 +854,13 @@ namespace SCW_U01
             {
             try
                 {
-                Ping ping = new Ping();
-                byte[] buffer = new byte[32];
-                PingOptions pingOptions = new PingOptions();
-                PingReply reply = ping.Send(url, 1_000, buffer, pingOptions);
-                return reply.Status == IPStatus.Success;
+                using (Ping ping = new Ping())
+                    {
+                    byte[] buffer = new byte[32];
+                    PingOptions pingOptions = new PingOptions();
+                    PingReply reply = ping.Send(url, 1_000, buffer, pingOptions);
+                    return reply.Status == IPStatus.Success;
+                    }
                 }
             catch (Exception) { return false; }
             }
@@ -914,7 +916,7 @@ namespace SCW_U01
                 {
                 if (e.Data == null)
                     {
-                    if (++adbCallDone == 2)
+                    if (Interlocked.Increment(ref adbCallDone) == 2)
                         adbCallDoneEvent.Set();
                     }
                 else
@@ -931,7 +933,7 @@ namespace SCW_U01
                 {
                 if (e.Data == null)
                     {
-                    if (++adbCallDone == 2)
+                    if (Interlocked.Increment(ref adbCallDone) == 2)
                         adbCallDoneEvent.Set();
                     }
                 else
@@ -953,7 +955,7 @@ namespace SCW_U01
                 adb.WaitForExit();                                                  // Wait until the process has exited
                 adb.Dispose();                                                      // Dispose of process object
                 }
-            catch (Exception) { return false; }
+            catch (Exception) { adb.Dispose(); return false; }
 
             // wait for completion events of both pipes                             // WaitOne waits for permission to continue execution
             if (!adbCallDoneEvent.WaitOne(1_000))
