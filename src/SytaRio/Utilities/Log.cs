@@ -55,9 +55,9 @@ namespace SytaRio.Utilities {
      
       List<String> lines = new List<string>();
 
-      foreach (String fyi in File.ReadAllLines(Log.FileSpec)) {
-        if (fyi.Trim().IsNullOrEmpty()) {
-          lines.Add(fyi);
+      foreach (String line in File.ReadAllLines(Log.FileSpec)) {
+        if (line.Trim().IsNullOrEmpty()) {
+          lines.Add(line);
           continue;
         }
 
@@ -65,10 +65,10 @@ namespace SytaRio.Utilities {
           // The time stamp is the date and time in the first 24 characters, as Entry pads it. A
           // shorter line or an unparsable time stamp throws and is dropped.
           DateTime timeStamp = 
-            DateTime.Parse(fyi.Substring(0, 24));
+            DateTime.Parse(line.Substring(0, 24));
 
           if ((DateTime.Now - timeStamp) < TimeSpan.FromDays(days)) {
-            lines.Add(fyi);
+            lines.Add(line);
           }
         }
         catch (Exception) { }

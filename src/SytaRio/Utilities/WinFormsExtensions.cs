@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 
@@ -265,7 +264,7 @@ namespace SytaRio.Utilities {
     /// Odd sizes round toward the left and top: cx=10, width=5 gives X=8.
     /// </summary>
     public static Rectangle SetCentered(this Rectangle r, int cx, int cy, int width, int height) {
-      return new Rectangle((int)(cx - width / 2), (int)(cy - height / 2), width, height);
+      return new Rectangle(cx - width / 2, cy - height / 2, width, height);
     }
 
 
@@ -329,25 +328,25 @@ namespace SytaRio.Utilities {
     /// Euclidean distance in RGB. An exact match returns at once; an empty table returns
     /// Color.Empty.
     /// </summary>
-    public static Color NearestColor(this Color ci, Color[] cc) {
+    public static Color NearestColor(this Color color, Color[] table) {
       Color closest = Color.Empty;
       double min    = double.MaxValue;
-      double R      = ci.R;
-      double G      = ci.G;
-      double B      = ci.B;
+      double R      = color.R;
+      double G      = color.G;
+      double B      = color.B;
 
-      foreach (Color table in cc) {
-        double x = (R - table.R) * (R - table.R)
-                 + (G - table.G) * (G - table.G)
-                 + (B - table.B) * (B - table.B);
+      foreach (Color entry in table) {
+        double distance = (R - entry.R) * (R - entry.R)
+                        + (G - entry.G) * (G - entry.G)
+                        + (B - entry.B) * (B - entry.B);
 
-        x = Math.Sqrt(x);
+        distance = Math.Sqrt(distance);
 
-        if (x == 0) { return table; }
+        if (distance == 0) { return entry; }
 
-        if (x < min) {
-          min = x;
-          closest = table;
+        if (distance < min) {
+          min = distance;
+          closest = entry;
         }
       }
 
