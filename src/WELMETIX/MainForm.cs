@@ -95,7 +95,7 @@ namespace WELMETIX
 				Directory.CreateDirectory (DocumentsPath);
 			try
 				{
-				Log.Entry (eLogEntryType.INFO, $"Extracting ADB Files");
+				Log.Entry (eLogEntryType.INFO, "Extracting ADB Files");
 				CleanUpResources ();
 				try
 					{
@@ -107,7 +107,7 @@ namespace WELMETIX
 					}
 				catch { }
 				if (!File.Exists (DocumentsPath + @"\adb.exe") || !File.Exists (DocumentsPath + @"\AdbWinApi.dll") || !File.Exists (DocumentsPath + @"\AdbWinUsbApi.dll"))
-					throw new Exception ($"Problem extracting resources.");
+					throw new Exception ("Problem extracting resources.");
 				AdbExtracted = true;
 				NextProcessState (eProcessState.Start, 750);
 				}
@@ -123,7 +123,7 @@ namespace WELMETIX
 			CleanUpResources ();
 			AdbExtracted = false;
 			adbCallDoneEvent?.Dispose ();
-			Log.Entry (eLogEntryType.INFO, $"App closed");
+			Log.Entry (eLogEntryType.INFO, "App closed");
 			}
 
 		/// <summary>
@@ -213,7 +213,7 @@ namespace WELMETIX
 					lblChkInternet.Visible = true;
 					if (!PingURL(PING_URL))
 						{
-						Log.Entry (eLogEntryType.ERROR, $"Internet check failed.");
+						Log.Entry (eLogEntryType.ERROR, "Internet check failed.");
 						lblChkInternetChk.Text = @"X";
 						lblChkInternetChk.ForeColor = System.Drawing.Color.Red;
 						lblChkInternetChk.Visible = true;
@@ -289,7 +289,7 @@ namespace WELMETIX
 							lblDnldChk.Text = @"X";
 							lblDnldChk.ForeColor = System.Drawing.Color.Red;
 							lblDnldChk.Visible = true;
-							if (MessageBox.Show ($"The update file could not be downloaded.\n\nTry again ?", "ERROR:  File Download", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
+							if (MessageBox.Show ("The update file could not be downloaded.\n\nTry again ?", "ERROR:  File Download", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
 								NextProcessState (eProcessState.Start, 10);
 							else
 								Close ();
@@ -303,7 +303,7 @@ namespace WELMETIX
 					lblUpdatingChk.Visible = false;
 					pbarUpdate.Visible = false;
 					lblProgressStatus.Visible = false;
-					if (MessageBox.Show ($"Make sure the WF-R2 is turned on and connected to a USB port on this computer, and all other mobile devices are disconnected.\n\nPress OK when ready.", "NOTE", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.OK)
+					if (MessageBox.Show ("Make sure the WF-R2 is turned on and connected to a USB port on this computer, and all other mobile devices are disconnected.\n\nPress OK when ready.", "NOTE", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.OK)
 						NextProcessState (eProcessState.CheckDevice, 10);
 					else
 						Close ();
@@ -349,7 +349,7 @@ namespace WELMETIX
 					if (firstTick)
 						{
 						lblUpdating.Visible = true;
-						if (MessageBox.Show ($"During the update process, do not unplug the device from your computer and do not power the computer down.\n\nContinue with the update ?", "Update Device", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
+						if (MessageBox.Show ("During the update process, do not unplug the device from your computer and do not power the computer down.\n\nContinue with the update ?", "Update Device", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
 							Close ();
 						else
 							{
@@ -392,7 +392,7 @@ namespace WELMETIX
 							{
 							try
 								{
-								if (!AdbCall (@"shell pm uninstall com.zalranoav.wavecast_receiver.prod.wf_r2"))
+								if (!AdbCall ($"shell pm uninstall {APP_PACKAGE}"))
 									throw new Exception (@"Reboot prep failed. [T0]");
 								updateResults = eUpdateResults.Pass;
 								}
@@ -431,8 +431,8 @@ namespace WELMETIX
 							{
 							try
 								{
-								bool installResults = AdbCall ($"shell pm install -i 'com.android.vending' -g /data/local/tmp/WaveCAST_Receiver.apk");
-								bool installResults2 = AdbCall($"shell pm install -i 'com.android.vending' -g /data/local/tmp/WaveCAST_admin.apk");
+								bool installResults = AdbCall ("shell pm install -i 'com.android.vending' -g /data/local/tmp/WaveCAST_Receiver.apk");
+								bool installResults2 = AdbCall("shell pm install -i 'com.android.vending' -g /data/local/tmp/WaveCAST_admin.apk");
 								Thread.Sleep (2000);
 								if (!installResults | !installResults2)
 									throw new Exception (@"Reboot prep failed. [T2]");
@@ -514,7 +514,7 @@ namespace WELMETIX
 							Log.Entry (eLogEntryType.ERROR, exc.Message);
 							if (MessageBox.Show ($"{exc.Message}\n\nTry again ?", "Device Reboot Error", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
 								{
-								Log.Entry (eLogEntryType.INFO, $"Trying again.");
+								Log.Entry (eLogEntryType.INFO, "Trying again.");
 								NextProcessState (eProcessState.ReenterCurrentState, 10);
 								}
 							else
@@ -532,11 +532,11 @@ namespace WELMETIX
 							{
 							try
 								{
-								bool setDeviceOwnerResults = AdbCall($"shell dpm set-device-owner com.zalranoav.wavecast_admin_app/.DeviceOwnerReceiver");
+								bool setDeviceOwnerResults = AdbCall("shell dpm set-device-owner com.zalranoav.wavecast_admin_app/.DeviceOwnerReceiver");
 								Thread.Sleep (2000);
-								bool startMainActivityResults = AdbCall($"shell am start -n com.zalranoav.wavecast_admin_app/.MainActivity");
+								bool startMainActivityResults = AdbCall("shell am start -n com.zalranoav.wavecast_admin_app/.MainActivity");
 								if (!setDeviceOwnerResults & !startMainActivityResults)
-									throw new Exception ($"Failed to configure the Device Administrator App. Please try again or contact Zalrano AV support.");
+									throw new Exception ("Failed to configure the Device Administrator App. Please try again or contact Zalrano AV support.");
 								updateResults = eUpdateResults.Pass;
 								}
 							catch (Exception exc)
@@ -661,7 +661,7 @@ namespace WELMETIX
 							{
 							if (MessageBox.Show ($"{exc.Message}\n\nTry again ?", "Device Reboot Error", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
 								{
-								Log.Entry (eLogEntryType.INFO, $"Trying again.");
+								Log.Entry (eLogEntryType.INFO, "Trying again.");
 								NextProcessState (eProcessState.ReenterCurrentState, 10);
 								}
 							else
@@ -670,7 +670,7 @@ namespace WELMETIX
 						}
 					break;
 				case eProcessState.Finalize:
-					if (MessageBox.Show ($"Device update successful.\n\nUpdate another device ?", "Success", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
+					if (MessageBox.Show ("Device update successful.\n\nUpdate another device ?", "Success", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
 						NextProcessState (eProcessState.ConnectDevice, 10);
 					else
 						Close ();
