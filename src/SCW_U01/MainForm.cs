@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Drawing;
-using System.Security.Claims;
 using System.Security.Principal;
 using SCW_U01.Properties;
 using SytaRio.Utilities;
@@ -87,7 +86,7 @@ namespace SCW_U01
             Log.Entry(eLogEntryType.INFO, $"App startup,  Version: {ProductVersion}");
 
             Text = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
-            Text += $"      Ver: {ProductVersion}"; ;
+            Text += $"      Ver: {ProductVersion}";
 
             // determine if app was run with administrator privileges
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
@@ -372,8 +371,7 @@ namespace SCW_U01
 
                         Task.Factory.StartNew(() =>
                             {
-                           bool temp = AdbCall($"push \"{sourceApkFileSpec}\" /data/local/tmp/WaveCAST_Receiver.apk");
-                            updateResults = temp ? eUpdateResults.Pass : eUpdateResults.Fail;
+                            updateResults = AdbCall($"push \"{sourceApkFileSpec}\" /data/local/tmp/WaveCAST_Receiver.apk") ? eUpdateResults.Pass : eUpdateResults.Fail;
                             });
 
                         processTimer.Restart(100);
@@ -406,14 +404,10 @@ namespace SCW_U01
 
                         Task.Factory.StartNew(() =>
                             {
-                            var temp = AdbCall("root");
-                            if (!temp)
+                            if (!AdbCall("root"))
                                 updateResults = eUpdateResults.Fail;
                             else
-                                {
-                                temp = AdbCall("remount");
-                                updateResults = temp ? eUpdateResults.Pass : eUpdateResults.Fail;
-                                }
+                                updateResults = AdbCall("remount") ? eUpdateResults.Pass : eUpdateResults.Fail;
                             });
 
                         processTimer.Restart(100);
@@ -461,9 +455,9 @@ namespace SCW_U01
 
                                 updateResults = eUpdateResults.Pass;
                                 }
-                            catch (Exception e)
+                            catch (Exception ex)
                                 {
-                                faultDetails = e.Message;
+                                faultDetails = ex.Message;
                                 updateResults = eUpdateResults.Fail;
                                 }
                             });
@@ -507,9 +501,9 @@ namespace SCW_U01
 
                                 updateResults = eUpdateResults.Pass;
                                 }
-                            catch (Exception e)
+                            catch (Exception ex)
                                 {
-                                faultDetails = e.Message;
+                                faultDetails = ex.Message;
                                 updateResults = eUpdateResults.Fail;
                                 }
                             });
@@ -620,8 +614,7 @@ namespace SCW_U01
                         Task.Factory.StartNew(() =>
                             {
                             // shell cmd package install-existing
-                            var temp = AdbCall("shell cmd package install-existing com.zalranoav.wavecast_receiver_t50");
-                            updateResults = temp ? eUpdateResults.Pass : eUpdateResults.Fail;
+                            updateResults = AdbCall("shell cmd package install-existing com.zalranoav.wavecast_receiver_t50") ? eUpdateResults.Pass : eUpdateResults.Fail;
                             });
 
                         processTimer.Restart(100);
@@ -654,8 +647,7 @@ namespace SCW_U01
 
                         Task.Factory.StartNew(() =>
                             {
-                            var temp = AdbCall("shell pm install -r -t -d -g /system/priv-app/WaveCAST_Receiver/WaveCAST_Receiver.apk");
-                            updateResults = temp ? eUpdateResults.Pass : eUpdateResults.Fail;
+                            updateResults = AdbCall("shell pm install -r -t -d -g /system/priv-app/WaveCAST_Receiver/WaveCAST_Receiver.apk") ? eUpdateResults.Pass : eUpdateResults.Fail;
                             });
 
                         processTimer.Restart(100);
